@@ -1,0 +1,23 @@
+namespace PokerMosaic.App;
+
+internal static class Program
+{
+  [STAThread]
+  private static void Main()
+  {
+    using Mutex mutex = new(true, @"PokerMosaic.SingleInstance", out bool ours);
+    // A second launch finds the named mutex already owned and exits at once, leaving the running
+    // tray instance alone.
+    if (!ours)
+    {
+      return;
+    }
+
+    // Per-monitor DPI must be set before any window exists, so screen work areas and window frames
+    // are in physical pixels.
+    Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+    Application.EnableVisualStyles();
+    Application.SetCompatibleTextRenderingDefault(false);
+    Application.Run(new TrayApp());
+  }
+}
