@@ -41,7 +41,7 @@ public static class TableRules
     }
 
     /// <summary>Vrai si la fenêtre est une table ouverte du client : visible, assez grande, non dialogue, et non secondaire du client.</summary>
-    public static bool IsTable(WindowInfo w, PokerClient client, IReadOnlySet<string> ignoredTitles = null)
+    public static bool IsTable(WindowInfo w, PokerClient client, ISet<string> ignoredTitles = null)
     {
         // Cheap state checks run before any title work or regex matching.
         if (w.IsMinimized || w.IsDialog) return false;

@@ -13,9 +13,8 @@ internal static class Program
       return;
     }
 
-    // Per-monitor DPI must be set before any window exists, so screen work areas and window frames
-    // are in physical pixels.
-    Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+    // Per-monitor DPI is declared in App.config (DpiAwareness), so screen work areas and window
+    // frames are in physical pixels.
     Application.EnableVisualStyles();
     Application.SetCompatibleTextRenderingDefault(false);
     Application.Run(new TrayApp());

@@ -142,7 +142,7 @@ internal sealed class TrayApp : ApplicationContext
             string name = $"{n} table{(n > 1 ? "s" : "")}";
             // The grid hint uses a fixed ratio of 1.45 and the top-center anchor, not the current
             // settings, so it can differ from the grid actually applied.
-            if (GridLayout.Best(n, area, 1.45, settings.Gap, GridAnchor.TopCenter) is { } g)
+            if (GridLayout.Best(n, area, 1.45, settings.Gap, GridAnchor.Top) is { } g)
                 name += $"  —  {g.Cols}×{g.Rows}";
             // Only presets up to ten show a shortcut; n % 10 turns ten into the digit 0, matching
             // the registration loop.
@@ -194,7 +194,7 @@ internal sealed class TrayApp : ApplicationContext
 
         // Ancrage.
         var anchors = Submenu("Position de la mosaïque");
-        foreach (var (name, anchor) in new[] { ("En haut, centrée", GridAnchor.TopCenter), ("En haut à gauche", GridAnchor.TopLeft), ("Au centre de l'écran", GridAnchor.Center) })
+        foreach (var (name, anchor) in new[] { ("En haut, centrée", GridAnchor.Top), ("En haut à gauche", GridAnchor.TopLeft), ("Au centre de l'écran", GridAnchor.Center) })
             anchors.DropDownItems.Add(Item(name, () => Change(s => s.Anchor = anchor), on: settings.Anchor == anchor));
         menu.Items.Add(anchors);
         menu.Items.Add(new ToolStripSeparator());
