@@ -31,7 +31,7 @@ internal sealed class HotKeys : NativeWindow, IDisposable
   /// A message-only handle with default CreateParams is enough to receive WM_HOTKEY; nothing is
   /// shown on screen.
   /// </summary>
-  public HotKeys() => CreateHandle(new CreateParams());
+  public HotKeys() => CreateHandle(new CreateParams { Caption = "" });
 
   public void Register(Keys key, string label, Action action)
   {
