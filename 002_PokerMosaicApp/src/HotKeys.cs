@@ -69,7 +69,9 @@ internal sealed class HotKeys : NativeWindow, IDisposable
       UnregisterHotKey(Handle, id);
     }
 
-    DestroyHandle();
+    // Released, not destroyed: under Mono, DestroyHandle throws for a NativeWindow that is no
+    // control; Quit ends the program right after, and the window with it.
+    ReleaseHandle();
   }
 
   [System.Runtime.InteropServices.DllImport("user32.dll")]
