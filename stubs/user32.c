@@ -123,7 +123,6 @@ int GetClassNameW(Window hwnd, uint16_t *name, int max)
 {
     Window owner; XClassHint hint = { NULL, NULL }; int units = 0;
     if (!display() || max <= 0) return 0;
-    last_error = 0;
     if (XGetTransientForHint(dpy, hwnd, &owner)) return to_utf16("#32770", 6, "ASCII", name, max);
     if (XGetClassHint(dpy, hwnd, &hint) && hint.res_class)
         units = to_utf16(hint.res_class, strlen(hint.res_class), "ISO-8859-1", name, max);
