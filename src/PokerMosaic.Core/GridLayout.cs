@@ -29,8 +29,8 @@ public static class GridLayout
         if (count <= 0 || area.Width <= 0 || area.Height <= 0) return null;
         Grid? best = null;
         // Two tables on a wide area only try 2×1, so a stacked 1×2 can never win on surface.
-        var dpGroup = count == 2 && area.Width >= area.Height;   // two tables on a wide area: side by side
-        for (var cols = dpGroup ? 2 : 1; cols <= (dpGroup ? 2 : count); cols++)
+        var sideBySide = count == 2 && area.Width >= area.Height;   // two tables on a wide area: side by side
+        for (var cols = sideBySide ? 2 : 1; cols <= (sideBySide ? 2 : count); cols++)
         {
             // Fewest rows for this column count: 7 tables in 3 columns need 3 rows.
             var rows = (int)Math.Ceiling(count / (double)cols);
@@ -53,11 +53,11 @@ public static class GridLayout
     /// <summary>Grid with a given cell (a group's SLOTS): null if the cells don't fit the area.</summary>
     public static Grid? WithCell(int cols, int rows, Size cell, Rect area, double gap, GridAnchor anchor = GridAnchor.Top)
     {
-        var used = cols * cell.Width + (cols - 1) * gap;
-        var vUsed = rows * cell.Height + (rows - 1) * gap;
+        var usedW = cols * cell.Width + (cols - 1) * gap;
+        var usedH = rows * cell.Height + (rows - 1) * gap;
         // Half a pixel of slack absorbs floating sums so a cell measured on this same area still
         // fits.
-        if (used > area.Width + 0.5 || vUsed > area.Height + 0.5) return null;
+        if (usedW > area.Width + 0.5 || usedH > area.Height + 0.5) return null;
         return MakeGrid(cols, rows, cell, area, gap, anchor);
     }
 
