@@ -161,7 +161,7 @@ internal sealed class Tiler
         // The 1 floor on height avoids dividing by zero for a collapsed window.
         var ratios = Tables.Select(t => t.Frame.Width / Math.Max(t.Frame.Height, 1)).Order().ToList();
         // Arrondi au centième sans ToString("0.##"), dont l'arrondi .NET est symétrique.
-        mode = ratios.Count == 0 ? 1.45 : Math.Round(ratios[ratios.Count / 2] * 100, MidpointRounding.AwayFromZero) / 100;
+        mode = ratios.Count == 0 ? GridLayout.TypicalRatio : Math.Round(ratios[ratios.Count / 2] * 100, MidpointRounding.AwayFromZero) / 100;
       }
 
       var imposed = Tables.Select(t => Settings.ImposedRatios.GetValueOrDefault(t.Client.Name))

@@ -142,7 +142,7 @@ internal sealed class TrayApp : ApplicationContext
             string name = $"{n} table{(n > 1 ? "s" : "")}";
             // The grid hint uses a fixed ratio of 1.45 and the top-center anchor, not the current
             // settings, so it can differ from the grid actually applied.
-            if (GridLayout.Best(n, area, 1.45, settings.Gap, GridAnchor.Top) is { } g)
+            if (GridLayout.Best(n, area, GridLayout.TypicalRatio, settings.Gap, GridAnchor.Top) is { } g)
                 name += $"  —  {g.Cols}×{g.Rows}";
             // Only presets up to ten show a shortcut; n % 10 turns ten into the digit 0, matching
             // the registration loop.
@@ -172,25 +172,25 @@ internal sealed class TrayApp : ApplicationContext
         menu.Items.Add(gaps);
 
         // Proportion.
-        var sizes = Submenu("Proportions des tables");
+        var ratios = Submenu("Proportions des tables");
         foreach (var (name, mode) in new[]
         {
-            ("Auto : garder celles des tables", "auto"),
-            ($"4:3 (1,33)", RatioMode.Fixed(4.0 / 3.0)),
-            ($"1,45 (format courant des tables)", RatioMode.Fixed(1.45)),
+            ("Auto : garder celles des tables", RatioMode.Auto),
+            ("4:3 (1,33)", RatioMode.Fixed(4.0 / 3.0)),
+            ("1,45 (format courant des tables)", RatioMode.Fixed(GridLayout.TypicalRatio)),
             ("16:10 (1,6)", RatioMode.Fixed(1.6)),
-            ("Remplir les cases (peut déformer)", "stretch"),
+            ("Remplir les cases (peut déformer)", RatioMode.Stretch),
         })
         {
-            sizes.DropDownItems.Add(Item(name, () => Change(s => s.Ratio = mode), on: settings.Ratio == mode));
+            ratios.DropDownItems.Add(Item(name, () => Change(s => s.Ratio = mode), on: settings.Ratio == mode));
         }
         if (settings.ImposedRatios.Count > 0)
         {
-            sizes.DropDownItems.Add(new ToolStripSeparator());
-            sizes.DropDownItems.Add(Disabled("Imposées par les clients : " + string.Join(", ", settings.ImposedRatios.OrderBy(kv => kv.Key).Select(kv => $"{kv.Key} {kv.Value:0.00}"))));
-            sizes.DropDownItems.Add(Item("Oublier ces proportions", () => Change(s => s.ImposedRatios.Clear())));
+            ratios.DropDownItems.Add(new ToolStripSeparator());
+            ratios.DropDownItems.Add(Disabled("Imposées par les clients : " + string.Join(", ", settings.ImposedRatios.OrderBy(kv => kv.Key).Select(kv => $"{kv.Key} {kv.Value:0.00}"))));
+            ratios.DropDownItems.Add(Item("Oublier ces proportions", () => Change(s => s.ImposedRatios.Clear())));
         }
-        menu.Items.Add(sizes);
+        menu.Items.Add(ratios);
 
         // Ancrage.
         var anchors = Submenu("Position de la mosaïque");
