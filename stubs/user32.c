@@ -162,47 +162,39 @@ BOOL GetWindowRect(Window hwnd, RECT *rect)
     return 1;
 }
 
+/* WindowService always moves and sizes (SWP_NOZORDER | SWP_NOACTIVATE): no flag changes that. */
 BOOL SetWindowPos(Window hwnd, Window after, int x, int y, int cx, int cy, unsigned int flags)
 {
-    enum { SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2 };
     XWindowAttributes a;
-    (void)after;
+    (void)after; (void)flags;
     if (!attributes(hwnd, &a)) return 0;
-    if (!(flags & SWP_NOMOVE) && !(flags & SWP_NOSIZE)) XMoveResizeWindow(dpy, hwnd, x, y, cx > 0 ? cx : 1, cy > 0 ? cy : 1);
-    else if (!(flags & SWP_NOMOVE)) XMoveWindow(dpy, hwnd, x, y);
-    else if (!(flags & SWP_NOSIZE)) XResizeWindow(dpy, hwnd, cx > 0 ? cx : 1, cy > 0 ? cy : 1);
+    XMoveResizeWindow(dpy, hwnd, x, y, cx > 0 ? cx : 1, cy > 0 ? cy : 1);
     last_error = 0;
     XSync(dpy, False);
     return !last_error;
 }
 
-BOOL ShowWindow(Window hwnd, int command)
+static BOOL map_raised(Window hwnd, XWindowAttributes *a)
 {
-    XWindowAttributes a;
-    (void)command;
-    if (!attributes(hwnd, &a)) return 0;
-    XMapRaised(dpy, hwnd);
-    XSync(dpy, False);
-    return a.map_state == IsViewable;
-}
-
-BOOL SetForegroundWindow(Window hwnd)
-{
-    XWindowAttributes a;
-    if (!attributes(hwnd, &a)) return 0;
+    if (!attributes(hwnd, a)) return 0;
     XMapRaised(dpy, hwnd);
     XSync(dpy, False);
     return 1;
 }
 
+BOOL ShowWindow(Window hwnd, int command) { XWindowAttributes a; (void)command; return map_raised(hwnd, &a) && a.map_state == IsViewable; }
+
+BOOL SetForegroundWindow(Window hwnd) { XWindowAttributes a; return map_raised(hwnd, &a); }
+
 /* ----- hot keys ----- */
 
-enum { MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_WIN = 0x8, WM_HOTKEY = 0x0312, MAX_KEYS = 64 };
-static struct { Window hwnd; int id; KeyCode code; unsigned int mask; unsigned int modifiers, vk; } hot[MAX_KEYS];
+enum { MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, WM_HOTKEY = 0x0312, MAX_KEYS = 64 };
+static struct { Window hwnd; int id; KeyCode code; unsigned int mask; } hot[MAX_KEYS];
 static int hot_count;
 
 /* Reads the grabbed key presses and posts WM_HOTKEY the way Mono's X11 driver receives posted
- * messages: a ClientMessage of type _SWF_PostMessageAtom holding (hwnd, message, wParam, lParam). */
+ * messages: a ClientMessage of type _SWF_PostMessageAtom holding (hwnd, message, wParam); HotKeys
+ * reads only wParam, the id. */
 static void *listen_keys(void *unused)
 {
     (void)unused;
@@ -228,7 +220,6 @@ static void *listen_keys(void *unused)
                 m.xclient.data.l[0] = (long)hot[i].hwnd;
                 m.xclient.data.l[1] = WM_HOTKEY;
                 m.xclient.data.l[2] = hot[i].id;
-                m.xclient.data.l[3] = (long)(hot[i].modifiers | hot[i].vk << 16);
                 XSendEvent(keys, hot[i].hwnd, False, NoEventMask, &m);
             }
             XFlush(keys);
@@ -253,7 +244,7 @@ BOOL RegisterHotKey(Window hwnd, int id, unsigned int modifiers, unsigned int vk
     if (code)
     {
         unsigned int mask = (modifiers & MOD_ALT ? Mod1Mask : 0) | (modifiers & MOD_CONTROL ? ControlMask : 0) |
-                            (modifiers & MOD_SHIFT ? ShiftMask : 0) | (modifiers & MOD_WIN ? Mod4Mask : 0);
+                            (modifiers & MOD_SHIFT ? ShiftMask : 0);
         last_error = 0;
         XGrabKey(keys, code, mask, DefaultRootWindow(keys), False, GrabModeAsync, GrabModeAsync);
         XSync(keys, False);
@@ -261,7 +252,7 @@ BOOL RegisterHotKey(Window hwnd, int id, unsigned int modifiers, unsigned int vk
         if (ok)
         {
             hot[hot_count].hwnd = hwnd; hot[hot_count].id = id; hot[hot_count].code = code;
-            hot[hot_count].mask = mask; hot[hot_count].modifiers = modifiers & 0xF; hot[hot_count].vk = vk;
+            hot[hot_count].mask = mask;
             hot_count++;
         }
     }
